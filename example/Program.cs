@@ -47,24 +47,27 @@ internal static class Program
             }
             if (framework)
             {
-                var w = new WeaponInfo();
-                w.Id = f[0].Trim();
-                w.Category = f[1].Trim();
-                w.Name = w.OriginalName = f[2].Trim();
-                w.DefaultTickets = f[4].Trim() == "on" ? int.Parse(f[3]) : 0;
-                w.Index = WeaponRegistry.All.Count;
-                w.MenuLabel = f.Length > 5 ? f[5].Trim() : null;
-                WeaponRegistry.All.Add(w);
+                WeaponRegistry.All.Add(new WeaponInfo
+                {
+                    Id = f[0].Trim(),
+                    Category = f[1].Trim(),
+                    Name = f[2].Trim(),
+                    OriginalName = f[2].Trim(),
+                    DefaultTickets = f[4].Trim() == "on" ? int.Parse(f[3]) : 0,
+                    Index = WeaponRegistry.All.Count,
+                    MenuLabel = f.Length > 5 ? f[5].Trim() : null
+                });
             }
             else
             {
-                var ui = new WeaponSelectionHandler.SingleWeaponUI();
-                ui.Category = f[1].Trim();
-                ui.WeaponName = f[2].Trim();
-                ui.Rarity = int.Parse(f[3]);
-                ui.On = f[4].Trim() == "on";
-                ui.WeaponIndex = (byte)WeaponSelectionHandler.GameWeapons.Count;
-                WeaponSelectionHandler.GameWeapons.Add(ui);
+                WeaponSelectionHandler.GameWeapons.Add(new WeaponSelectionHandler.SingleWeaponUI
+                {
+                    Category = f[1].Trim(),
+                    WeaponName = f[2].Trim(),
+                    Rarity = int.Parse(f[3]),
+                    On = f[4].Trim() == "on",
+                    WeaponIndex = (byte)WeaponSelectionHandler.GameWeapons.Count
+                });
             }
         }
         if (framework)

@@ -22,12 +22,10 @@ namespace BepInEx
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
 
         public string GUID { get; private set; }
         public string Name { get; private set; }
-        public string Version { get; private set; }
     }
 
     /// <summary>
@@ -38,7 +36,6 @@ namespace BepInEx
     {
         public enum DependencyFlags
         {
-            HardDependency = 1,
             SoftDependency = 2
         }
 
@@ -75,7 +72,6 @@ namespace BepInEx.Bootstrap
     public class PluginInfo
     {
         public BepInPlugin Metadata;
-        public BaseUnityPlugin Instance;
     }
 
     /// <summary>
@@ -90,11 +86,9 @@ namespace BepInEx.Bootstrap
         /// </summary>
         public static BaseUnityPlugin LoadPlugin(Type type)
         {
-            var info = new PluginInfo();
-            info.Metadata = (BepInPlugin)Attribute.GetCustomAttribute(type, typeof(BepInPlugin));
+            var info = new PluginInfo { Metadata = (BepInPlugin)Attribute.GetCustomAttribute(type, typeof(BepInPlugin)) };
             PluginInfos[info.Metadata.GUID] = info;
-            info.Instance = (BaseUnityPlugin)new GameObject(info.Metadata.Name).AddComponent(type);
-            return info.Instance;
+            return (BaseUnityPlugin)new GameObject(info.Metadata.Name).AddComponent(type);
         }
     }
 }
@@ -180,22 +174,22 @@ namespace BepInEx.Configuration
     /// </summary>
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
+        private readonly T min;
+        private readonly T max;
+
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            MinValue = minValue;
-            MaxValue = maxValue;
+            min = minValue;
+            max = maxValue;
         }
-
-        public T MinValue { get; private set; }
-        public T MaxValue { get; private set; }
 
         public override object Clamp(object value)
         {
-            if (MinValue.CompareTo(value) > 0)
+            if (min.CompareTo(value) > 0)
             {
-                return MinValue;
+                return min;
             }
-            return MaxValue.CompareTo(value) < 0 ? MaxValue : value;
+            return max.CompareTo(value) < 0 ? max : value;
         }
     }
 

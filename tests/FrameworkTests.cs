@@ -64,6 +64,7 @@ namespace SpawnRates.Tests
             Assert.Equal(-1, Host.FileValue("Weights", "knife"));
             Assert.Equal(-1, Host.FileValue("Weights", "bow"));
             Assert.Equal(4, Host.FileValue("Weights", "spear"));
+            Assert.Equal(int.MinValue, Host.FileValue("Guns", "Spear"));
             // The rifle's line under its original name isn't its old line, so it stays.
             Assert.Equal(2, Host.FileValue("Guns", "Rifle"));
         }

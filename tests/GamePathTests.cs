@@ -95,10 +95,14 @@ namespace SpawnRates.Tests
             Assert.False(Host.RunFramesUntil(delegate { return Host.Tickets(handler) != "10,5,0,2"; }, 0.3));
             Assert.True(Host.RunFramesUntil(delegate { return Host.Tickets(handler) == "3,0,0,2"; }, 5));
 
-            File.WriteAllText(Host.ConfigPath, "[Guns]\nPistol = 1\n");
-            File.Move(Host.ConfigPath, Host.ConfigPath + ".held");
-            Assert.True(Host.RunFramesUntil(delegate { return Host.Log.ToString().Contains("Couldn't read the config yet, retrying"); }, 5));
-            File.Move(Host.ConfigPath + ".held", Host.ConfigPath);
+            // An editor holding the file open with no sharing makes it unreadable until it closes it.
+            using (var editor = new FileStream(Host.ConfigPath, FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                byte[] text = System.Text.Encoding.ASCII.GetBytes("[Guns]\nPistol = 1\n");
+                editor.Write(text, 0, text.Length);
+                editor.Flush();
+                Assert.True(Host.RunFramesUntil(delegate { return Host.Log.ToString().Contains("Couldn't read the config yet, retrying"); }, 5));
+            }
             Assert.True(Host.RunFramesUntil(delegate { return Host.Tickets(handler) == "1,0,0,2"; }, 5));
         }
     }

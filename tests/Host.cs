@@ -59,13 +59,8 @@ namespace SpawnRates.Tests
         /// </summary>
         internal static void GameWeapon(string category, string name, int rarity, bool on)
         {
-            var ui = new WeaponSelectionHandler.SingleWeaponUI();
-            ui.Category = category;
-            ui.WeaponName = name;
-            ui.Rarity = rarity;
-            ui.On = on;
-            ui.WeaponIndex = (byte)WeaponSelectionHandler.GameWeapons.Count;
-            WeaponSelectionHandler.GameWeapons.Add(ui);
+            byte index = (byte)WeaponSelectionHandler.GameWeapons.Count;
+            WeaponSelectionHandler.GameWeapons.Add(new WeaponSelectionHandler.SingleWeaponUI { Category = category, WeaponName = name, Rarity = rarity, On = on, WeaponIndex = index });
         }
 
         /// <summary>
@@ -73,13 +68,7 @@ namespace SpawnRates.Tests
         /// </summary>
         internal static WeaponInfo FrameworkWeapon(string id, string name, int defaultTickets, string label)
         {
-            var w = new WeaponInfo();
-            w.Id = id;
-            w.Name = w.OriginalName = name;
-            w.Category = "Guns";
-            w.DefaultTickets = defaultTickets;
-            w.Index = WeaponRegistry.All.Count;
-            w.MenuLabel = label;
+            var w = new WeaponInfo { Id = id, Name = name, OriginalName = name, Category = "Guns", DefaultTickets = defaultTickets, Index = WeaponRegistry.All.Count, MenuLabel = label };
             WeaponRegistry.All.Add(w);
             return w;
         }
