@@ -98,6 +98,7 @@ internal static class Program
             while (commands.TryDequeue(out command))
             {
                 string[] words = command.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                int n;
                 if (command == "quit")
                 {
                     return 0;
@@ -107,16 +108,16 @@ internal static class Program
                     MatchmakingHandler.IsNetworkMatch = command == "online";
                     Console.WriteLine("Match is " + command + ".");
                 }
-                else if (words.Length == 2 && words[0] == "draw")
+                else if (words.Length == 2 && words[0] == "draw" && int.TryParse(words[1], out n))
                 {
-                    Draw(int.Parse(words[1]), handler);
+                    Draw(n, handler);
                 }
-                else if (words.Length == 3 && words[0] == "set")
+                else if (words.Length == 3 && words[0] == "set" && int.TryParse(words[2], out n))
                 {
                     WeaponInfo w = WeaponRegistry.All.Find(delegate(WeaponInfo x) { return x.Id == words[1]; });
                     if (w != null)
                     {
-                        SpawnWeights.SetWeight(w, int.Parse(words[2]));
+                        SpawnWeights.SetWeight(w, n);
                     }
                 }
                 else if (command.Length > 0)
