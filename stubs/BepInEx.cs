@@ -13,7 +13,7 @@ using UnityEngine;
 namespace BepInEx
 {
     /// <summary>
-    /// Names a plug-in: its unique id, its name and its version.
+    /// Names a plug-in by its unique id and its name; the version is not kept.
     /// </summary>
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
