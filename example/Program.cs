@@ -45,27 +45,31 @@ internal static class Program
             {
                 continue;
             }
+            for (int i = 0; i < f.Length; i++)
+            {
+                f[i] = f[i].Trim();
+            }
             if (framework)
             {
                 WeaponRegistry.All.Add(new WeaponInfo
                 {
-                    Id = f[0].Trim(),
-                    Category = f[1].Trim(),
-                    Name = f[2].Trim(),
-                    OriginalName = f[2].Trim(),
-                    DefaultTickets = f[4].Trim() == "on" ? int.Parse(f[3]) : 0,
+                    Id = f[0],
+                    Category = f[1],
+                    Name = f[2],
+                    OriginalName = f[2],
+                    DefaultTickets = f[4] == "on" ? int.Parse(f[3]) : 0,
                     Index = WeaponRegistry.All.Count,
-                    MenuLabel = f.Length > 5 ? f[5].Trim() : null
+                    MenuLabel = f.Length > 5 ? f[5] : null
                 });
             }
             else
             {
                 WeaponSelectionHandler.GameWeapons.Add(new WeaponSelectionHandler.SingleWeaponUI
                 {
-                    Category = f[1].Trim(),
-                    WeaponName = f[2].Trim(),
+                    Category = f[1],
+                    WeaponName = f[2],
                     Rarity = int.Parse(f[3]),
-                    On = f[4].Trim() == "on",
+                    On = f[4] == "on",
                     WeaponIndex = (byte)WeaponSelectionHandler.GameWeapons.Count
                 });
             }
