@@ -92,8 +92,8 @@ namespace SpawnRates
                     -1,
                     new ConfigDescription(
                         w.Name + " (" + w.Category + "). Spawn tickets: -1 = its default (" + w.DefaultTickets +
-                        "), 0 = never, up to " + 1000 + ".",
-                        new AcceptableValueRange<int>(-1, 1000)));
+                        "), 0 = never, up to " + Rates.MaxWeight + ".",
+                        new AcceptableValueRange<int>(-1, Rates.MaxWeight)));
             }
             catch (Exception e)
             {
@@ -203,9 +203,9 @@ namespace SpawnRates
                         // method returns right after, so the loop doesn't go on over the changed
                         // dictionary.
                         orphans.Remove(pair.Key);
-                        // Old values above the range are clamped to 1000 so they pass the entry's
+                        // Old values above the range are clamped to MaxWeight so they pass the entry's
                         // acceptable range.
-                        return Math.Min(value, 1000);
+                        return Math.Min(value, Rates.MaxWeight);
                     }
                 }
             }

@@ -163,7 +163,7 @@ namespace SpawnRates
         /// <summary>
         /// Each ticket is one list element, so the cap bounds the bag at 1000 entries per weapon.
         /// </summary>
-        private const int MaxWeight = 1000;
+        internal const int MaxWeight = 1000;
 
         /// <summary>
         /// Private game fields and methods are reached by name; a rename in the game breaks these
