@@ -28,7 +28,7 @@ namespace SpawnRates
         {
             // Get and Set read and write the config entries, so weights shown by the framework
             // stay the same as the ones in the file.
-            SpawnWeights.SetProvider("Spawn Rate Changer", Get, Set);
+            SpawnWeights.SetProvider(Plugin.Name, Get, Set);
             // Entries are bound only when the registry is ready, because the weapon list doesn't
             // exist yet at Awake.
             WeaponRegistry.Ready += BindAll;

@@ -15,7 +15,7 @@ namespace SpawnRates
     /// Allows changing the rate weapons are spawned at.
     /// </summary>
     [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency("stickfight.weaponframework", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(FrameworkGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         public const string Guid = "stickfight.spawnratechanger";
@@ -23,8 +23,7 @@ namespace SpawnRates
         public const string Version = "1.1.1";
 
         /// <summary>
-        /// Must match the soft dependency's id above; the same string decides at Awake which path
-        /// runs.
+        /// The soft dependency's id; it also decides at Awake which path runs.
         /// </summary>
         private const string FrameworkGuid = "stickfight.weaponframework";
 
