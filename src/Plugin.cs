@@ -376,7 +376,7 @@ namespace SpawnRates
             if (line == s_LastOdds)
             {
                 // Bags are rebuilt often; logging only changes keeps the log readable.
-                return; // only when something changed
+                return;
             }
             s_LastOdds = line;
             Plugin.Log.LogInfo(line);
